@@ -56,11 +56,10 @@ namespace PowerGui.AddOn.Impl
             // reaching this at once could each build one and hook events twice.
             if (_manager == null)
             {
-               // The manager gets a fresh PowerShellDebugger rather than this instance; that
-               // second instance has its own gate and events, and those are not the ones wired
-               // below.
+               // The manager reads its user settings (UseBreaking and the rest) from this
+               // instance, so settings the host makes on the exported debugger reach it.
                _manager = new DebuggerManager(ConfigLoader.SettingsManager,
-                                              new PowerShellDebugger());
+                                              this);
 
                // The shared host is pointed at the newest manager, so if more than one debugger
                // creates a manager, the last one wins.
@@ -127,6 +126,8 @@ namespace PowerGui.AddOn.Impl
       }
       void ManagerScriptSuspended(object sender, TypedEventArgs<SEPosition> e)
       {
+         // The host is asked to show the editor being debugged; it is not a new one.
+         OnActivateEditor(CurrentEditor, false);
          // The manager's position is wrapped so subscribers see only IScriptPosition.
          OnScriptSuspended(new ScriptPosition(e.Value));
       }

@@ -17,6 +17,7 @@ namespace PowerGui.AddOn.Impl
         private readonly IPowerGui _powerGui;
         private IEditorFontAndColors _fontsAndColors;
 
+        [ImportingConstructor]
         public PsControlWrapper(IPowerGui powerGui, IDebugger debug)
         {
             _powerGui = powerGui;

@@ -1,0 +1,9 @@
+using System.Windows.Forms;
+
+namespace PowerGui.AddOn.Interfaces
+{
+    public interface IConsole
+    {
+        UserControl Control { get; }
+    }
+}

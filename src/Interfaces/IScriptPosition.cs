@@ -1,0 +1,13 @@
+namespace PowerGui.AddOn.Interfaces
+{
+    /// <summary>
+    /// Where a suspended script stands.
+    /// </summary>
+    public interface IScriptPosition
+    {
+        string FileName { get; }
+        int Line { get; }
+        int Column { get; }
+        int Offset { get; }
+    }
+}
