@@ -382,7 +382,7 @@ namespace Quest.PowerGUI.ScriptEditor.Shared.Debugger
         {
         }
 
-        public bool HasBreakpoint(string fileName, int line)
+        private bool HasBreakpoint(string fileName, int line)
         {
             lock (_breakpoints)
                 return fileName != null && _breakpoints.Any(b => b.Line == line && b.Document.Filename != null && Path.GetFullPath(b.Document.Filename) == Path.GetFullPath(fileName));
@@ -435,7 +435,7 @@ namespace Quest.PowerGUI.ScriptEditor.Shared.Debugger
                     if (e is TargetInvocationException) e = e.InnerException;
                     var thrown = e as ScriptThrow;
                     if (!(e is MonadHostCallbackException) && ScriptFailed != null)
-                        ScriptFailed(this, new PipelineStateInfoEventArgs(file, true, number + 1, thrown != null ? thrown.OffsetInLine : 0, e.Message,
+                        ScriptFailed(this, new PipelineStateInfoEventArgs(file, true, number + 1, thrown != null ? lines[number].IndexOf("throw", StringComparison.OrdinalIgnoreCase) + 1 : 0, e.Message,
                             thrown != null ? lines[number].Trim() : e.Source, "at <ScriptBlock>, " + (file ?? "<No file>") + ": line " + (number + 1)));
                 }
                 finally
@@ -503,7 +503,7 @@ namespace Quest.PowerGUI.ScriptEditor.Shared.Debugger
                 case "start-sleep": _stop.WaitOne(TimeSpan.FromSeconds(double.Parse(args.Last(), CultureInfo.InvariantCulture))); break;
                 case "import-module": ((MonadShell)Shell).Load(new SnapinInfo(rest, SnapinType.Module)); break;
                 case "add-pssnapin": ((MonadShell)Shell).Load(new SnapinInfo(rest, SnapinType.Snapin)); break;
-                case "throw": throw new ScriptThrow(rest, line.IndexOf("throw", StringComparison.OrdinalIgnoreCase) + 1);
+                case "throw": throw new ScriptThrow(rest);
                 default: ui.Callback(new HostWriteCallbackParameter(HostWriteTypeEnum.WriteLine, text)); break;
             }
         }
@@ -526,12 +526,9 @@ namespace Quest.PowerGUI.ScriptEditor.Shared.Debugger
 
         private class ScriptThrow : Exception
         {
-            public ScriptThrow(string message, int offsetInLine) : base(message)
+            public ScriptThrow(string message) : base(message)
             {
-                OffsetInLine = offsetInLine;
             }
-
-            public int OffsetInLine { get; private set; }
         }
     }
 }
