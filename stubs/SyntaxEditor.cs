@@ -1,11 +1,10 @@
 // Stand-in for the third-party editor control (ActiproSoftware.*), which cannot be had here: a
 // plain WinForms text box with a margin for line numbers and breakpoints, a document, a language
 // of named highlighting styles read from XML, a caret, a snippet popup and printing. It shows and
-// edits text; it does not colour it.
+// edits text; it does not colour it. There is no printer here: the print preview draws the pages.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Printing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -282,7 +281,8 @@ namespace ActiproSoftware.SyntaxEditor
         private readonly SyntaxEditorRenderer _defaultRenderer = new VisualStudio2005SyntaxEditorRenderer();
         private Document _document;
         private bool _lineNumbering;
-        private PageSettings _pageSettings;
+        private int _printMargin = 100;
+        private bool _landscape;
 
         public SyntaxEditor()
         {
@@ -385,33 +385,55 @@ namespace ActiproSoftware.SyntaxEditor
             }
         }
 
-        /// <summary>Shows the text's pages in a print preview, from which they can be printed.</summary>
+        /// <summary>
+        /// Shows the text's pages as they would print on letter paper, at 100 dots an inch. There is
+        /// no printer here, so the pages are drawn by the stand-in and not sent anywhere.
+        /// </summary>
         public void Print()
         {
             string[] lines = _document.Text.Replace("\r", "").Split('\n');
-            int next = 0;
-            using (var printDocument = new PrintDocument { DocumentName = _document.Filename ?? "Script" })
-            using (var preview = new PrintPreviewDialog { Document = printDocument })
+            var size = _landscape ? new Size(1100, 850) : new Size(850, 1100);
+            using (var preview = new Form { Text = "Print preview - " + (_document.Filename ?? "Script"), ClientSize = new Size(480, 600), StartPosition = FormStartPosition.CenterParent })
             {
-                if (_pageSettings != null) printDocument.DefaultPageSettings = _pageSettings;
-                printDocument.BeginPrint += (s, e) => next = 0;
-                printDocument.PrintPage += (s, e) =>
+                var pages = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Color.Gray };
+                for (int next = 0; next < lines.Length;)
                 {
-                    float y = e.MarginBounds.Top, height = Font.GetHeight(e.Graphics);
-                    for (; next < lines.Length && y + height <= e.MarginBounds.Bottom; next++, y += height)
-                        e.Graphics.DrawString(lines[next], Font, Brushes.Black, e.MarginBounds.Left, y);
-                    e.HasMorePages = next < lines.Length;
-                };
+                    var page = new Bitmap(size.Width, size.Height);
+                    using (var graphics = Graphics.FromImage(page))
+                    {
+                        graphics.Clear(Color.White);
+                        float y = _printMargin, height = Font.GetHeight(graphics);
+                        for (bool first = true; next < lines.Length && (first || y + height <= size.Height - _printMargin); first = false, next++, y += height)
+                            graphics.DrawString(lines[next], Font, Brushes.Black, _printMargin, y);
+                    }
+                    pages.Controls.Add(new PictureBox { Image = page, SizeMode = PictureBoxSizeMode.Zoom, Size = new Size(size.Width * 2 / 5, size.Height * 2 / 5) });
+                }
+                preview.Controls.Add(pages);
                 preview.ShowDialog(this);
             }
         }
 
         public void ShowPageSetupForm(IWin32Window owner)
         {
-            using (var setup = new PageSetupDialog { PageSettings = _pageSettings ?? new PageSettings() })
+            using (var setup = new PageSetupForm(_printMargin, _landscape))
             {
-                if (setup.ShowDialog(owner) == DialogResult.OK)
-                    _pageSettings = setup.PageSettings;
+                int margin;
+                if (setup.ShowDialog(owner) != DialogResult.OK) return;
+                _printMargin = int.TryParse(setup.Margin.Text, out margin) && margin >= 0 ? margin : _printMargin;
+                _landscape = setup.Landscape.Checked;
+            }
+        }
+
+        private class PageSetupForm : OkCancelForm
+        {
+            public readonly TextBox Margin;
+            public readonly CheckBox Landscape;
+
+            public PageSetupForm(int margin, bool landscape) : base("Page setup", "Letter paper, 8.5 by 11 inches")
+            {
+                Margin = AddField("Margins (hundredths of an inch)", margin.ToString());
+                Landscape = new CheckBox { Text = "Landscape", Checked = landscape, AutoSize = true };
+                Body.Controls.Add(Landscape);
             }
         }
     }
