@@ -474,11 +474,13 @@ namespace Quest.PowerGUI.ScriptEditor.Shared.Debugger
             switch (command)
             {
                 case "write-host":
-                    ui.Callback(new HostWriteCallbackParameter(HostWriteTypeEnum.WriteLineWithParams, string.Join(" ", Parameters(args, out var colors)))
+                    var write = new HostWriteCallbackParameter(HostWriteTypeEnum.WriteLineWithParams, string.Join(" ", args.Where((a, i) => !a.StartsWith("-") && (i == 0 || !args[i - 1].StartsWith("-")))));
+                    for (int i = 0; i + 1 < args.Length; i++)
                     {
-                        ForegroundColor = colors.TryGetValue("-foregroundcolor", out var fore) ? (ConsoleColor)Enum.Parse(typeof(ConsoleColor), fore, true) : ConsoleColor.Gray,
-                        BackgroundColor = colors.TryGetValue("-backgroundcolor", out var back) ? (ConsoleColor)Enum.Parse(typeof(ConsoleColor), back, true) : ConsoleColor.Black
-                    });
+                        if (args[i].Equals("-ForegroundColor", StringComparison.OrdinalIgnoreCase)) write.ForegroundColor = (ConsoleColor)Enum.Parse(typeof(ConsoleColor), args[i + 1], true);
+                        if (args[i].Equals("-BackgroundColor", StringComparison.OrdinalIgnoreCase)) write.BackgroundColor = (ConsoleColor)Enum.Parse(typeof(ConsoleColor), args[i + 1], true);
+                    }
+                    ui.Callback(write);
                     break;
                 case "write-output": ui.Callback(new HostWriteCallbackParameter(HostWriteTypeEnum.WriteLine, rest)); break;
                 case "write-warning": ui.Callback(new HostWriteCallbackParameter(HostWriteTypeEnum.WriteWarningLine, rest)); break;
@@ -506,22 +508,6 @@ namespace Quest.PowerGUI.ScriptEditor.Shared.Debugger
                 case "throw": throw new ScriptThrow(rest);
                 default: ui.Callback(new HostWriteCallbackParameter(HostWriteTypeEnum.WriteLine, text)); break;
             }
-        }
-
-        /// <summary>Takes the named parameters (-Name value) out of the arguments.</summary>
-        private static IEnumerable<string> Parameters(string[] args, out Dictionary<string, string> named)
-        {
-            var found = new Dictionary<string, string>();
-            var positional = new List<string>();
-            for (int i = 0; i < args.Length; i++)
-            {
-                if (args[i].StartsWith("-") && i + 1 < args.Length)
-                    found[args[i].ToLowerInvariant()] = args[++i];
-                else
-                    positional.Add(args[i]);
-            }
-            named = found;
-            return positional;
         }
 
         private class ScriptThrow : Exception
