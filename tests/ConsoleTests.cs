@@ -46,7 +46,7 @@ namespace Tests
                 var rawUI = DebuggerManager.PSHost.UI.RawUI;
                 rawUI.BufferSize = new System.Management.Automation.Host.Size(50, 777);
                 addOn.Console.Control.Dock = DockStyle.None;
-                addOn.Console.Control.Width = 2;
+                addOn.Console.Control.Width = TextRenderer.MeasureText("MMMMMMMMMM", addOn.Console.Control.Font).Width * 3 / 20;
                 Assert.Equal(50, rawUI.BufferSize.Width);
 
                 addOn.Console.Control.Width = 600;

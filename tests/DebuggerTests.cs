@@ -94,9 +94,10 @@ namespace Tests
         {
             using (var addOn = new AddOn())
             {
-                addOn.Open("Start-Sleep 0.3");
-                var second = new Thread(() => addOn.Debugger.ExecuteText("Write-Output second"));
-                addOn.Run(addOn.Debugger.Execute, second.Start);
+                addOn.Open("Start-Sleep 0.5");
+                bool returned = false;
+                var second = new Thread(() => { addOn.Debugger.ExecuteText("Write-Output second"); returned = true; });
+                addOn.Run(addOn.Debugger.Execute, () => { second.Start(); Thread.Sleep(200); Assert.False(returned); });
                 AddOn.Pump(() => addOn.Events.Contains("Write:second") && addOn.Events.Last() == "Completed");
 
                 Assert.Equal(new[] { "Started", "Completed", "Started", "Write:second", "Completed" }, addOn.Events);
