@@ -38,12 +38,11 @@ namespace Quest.PowerGUI.Engine.Shared
 
     public class MonadCommandParameter
     {
-        public string Name { get; private set; }
         public object Value { get; private set; }
 
         public static MonadCommandParameter CreateFromPSObject(string name, string typeName, object value)
         {
-            return new MonadCommandParameter { Name = name, Value = value };
+            return new MonadCommandParameter { Value = value };
         }
     }
 
@@ -64,11 +63,9 @@ namespace Quest.PowerGUI.Engine.Shared
     {
         public MonadCommandInfo(bool isCmdlet, string name, string snapin, string definition, MonadCommandParameterInfo[] parameters)
         {
-            Name = name;
             Parameters = parameters;
         }
 
-        public string Name { get; private set; }
         public MonadCommandParameterInfo[] Parameters { get; private set; }
     }
 }

@@ -214,11 +214,10 @@ namespace Quest.PowerGUI.Engine.Shell.Host
 
         public ScriptEditor.Shared.Debugger.DebuggerManager DebuggerManager { get; set; }
         public MonadHostUserInterface UI { get; private set; }
-        public object Output { get; private set; }
 
+        /// <summary>Plain: the host's writes reach the window through the manager's HostCallBack.</summary>
         public void SetOutput(object output)
         {
-            Output = output;
         }
     }
 
@@ -312,7 +311,6 @@ namespace Quest.PowerGUI.ScriptEditor.Shared.Debugger
 
         public DebuggerManager(SettingsManager settings, IDebuggerUserSettings userSettings)
         {
-            Settings = settings;
             _userSettings = userSettings;
         }
 
@@ -325,7 +323,6 @@ namespace Quest.PowerGUI.ScriptEditor.Shared.Debugger
         public event EventHandler<TypedEventArgs<SEPosition>> ScriptSuspended;
         public event EventHandler<TypedEventArgs<SEPosition>> ScriptResumed;
 
-        public SettingsManager Settings { get; private set; }
         public PSSyntaxEditorControl CurrentPSControl { get; set; }
         public IShellPart Shell { get; private set; }
         public bool DebugEnabled { get; private set; }

@@ -224,11 +224,9 @@ namespace ActiproSoftware.SyntaxEditor
     {
         public CodeSnippetFolder(string name, string path)
         {
-            Name = name;
             Path = path;
         }
 
-        public string Name { get; private set; }
         public string Path { get; private set; }
     }
 
