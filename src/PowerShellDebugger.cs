@@ -100,12 +100,21 @@ namespace PowerGui.AddOn.Impl
       }
       public void SetVariable(string name, object obj)
       {
-         // Consumes the gate signal like a run does; it is given back only because UpdateSettings
-         // ends in OnScriptCompleted, which calls Set. If that path throws first, the gate stays
-         // closed and every later Execute or SetVariable blocks.
+         // Consumes the gate signal like a run does; it is given back because UpdateSettings
+         // ends in OnScriptCompleted, which calls Set, or here if setting the variable throws. If
+         // UpdateSettings throws first, the gate stays closed and every later Execute or
+         // SetVariable blocks.
          _debugWait.WaitOne();
 
-         Debugger.Shell.Runspace.SessionStateProxy.SetVariable(name, obj);
+         try
+         {
+            Debugger.Shell.Runspace.SessionStateProxy.SetVariable(name, obj);
+         }
+         catch
+         {
+            _debugWait.Set();
+            throw;
+         }
 
          // Passing null sender and args reuses the completion path, which resaves settings,
          // refreshes completion and reopens the gate.
@@ -237,32 +246,65 @@ namespace PowerGui.AddOn.Impl
          // Blocks the calling thread until the previous run has completed; if a run never raises
          // ScriptCompleted, this call never returns.
          _debugWait.WaitOne();
-         // Reads the file name from the current control, which has to be set first or this throws.
-         var provider = new ScriptProvider {ScriptName = Debugger.CurrentPSControl.Filename};
+         try
+         {
+            // Reads the file name from the current control, which has to be set first or this throws.
+            var provider = new ScriptProvider {ScriptName = Debugger.CurrentPSControl.Filename};
 
-         Debugger.Execute(provider, RunScriptMode.Execute);
+            Debugger.Execute(provider, RunScriptMode.Execute);
+         }
+         catch
+         {
+            // A run that does not start raises no ScriptCompleted, so the gate is given back here.
+            _debugWait.Set();
+            throw;
+         }
       }
       public void ExecuteNoDebug()
       {
          _debugWait.WaitOne();
-         var provider = new ScriptProvider {ScriptName = Debugger.CurrentPSControl.Filename};
-         // Run mode executes without debugging, yet still waits on and consumes the same gate as a
-         // debug run.
-         Debugger.Execute(provider, RunScriptMode.Run);
+         try
+         {
+            var provider = new ScriptProvider {ScriptName = Debugger.CurrentPSControl.Filename};
+            // Run mode executes without debugging, yet still waits on and consumes the same gate as a
+            // debug run.
+            Debugger.Execute(provider, RunScriptMode.Run);
+         }
+         catch
+         {
+            _debugWait.Set();
+            throw;
+         }
       }
       public void Execute(string fileName)
       {
          _debugWait.WaitOne();
-         var provider = new ScriptProvider {ScriptName = fileName};
-         Debugger.Execute(provider, RunScriptMode.Execute);
+         try
+         {
+            var provider = new ScriptProvider {ScriptName = fileName};
+            Debugger.Execute(provider, RunScriptMode.Execute);
+         }
+         catch
+         {
+            _debugWait.Set();
+            throw;
+         }
       }
       public void ExecuteText(string script)
       {
          _debugWait.WaitOne();
-         // The text is run directly rather than from a file, so there is no file name to report
-         // positions against.
-         var provider = new ScriptProvider { Script = script };
-         Debugger.Execute(provider, RunScriptMode.Execute);
+         try
+         {
+            // The text is run directly rather than from a file, so there is no file name to report
+            // positions against.
+            var provider = new ScriptProvider { Script = script };
+            Debugger.Execute(provider, RunScriptMode.Execute);
+         }
+         catch
+         {
+            _debugWait.Set();
+            throw;
+         }
       }
       public void Break()
       {

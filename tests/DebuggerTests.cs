@@ -94,6 +94,10 @@ namespace Tests
         {
             using (var addOn = new AddOn())
             {
+                addOn.Debugger.CurrentEditor = null;
+                Assert.Throws<NullReferenceException>(() => addOn.Debugger.Execute());
+                new Thread(() => addOn.Debugger.ExecuteText("Write-Output next")) { IsBackground = true }.Start();
+                AddOn.Pump(() => addOn.Events.Contains("Completed"));
                 addOn.Open("Start-Sleep 0.5");
                 bool returned = false;
                 var second = new Thread(() => { addOn.Debugger.ExecuteText("Write-Output second"); returned = true; });
@@ -109,7 +113,10 @@ namespace Tests
         {
             using (var addOn = new AddOn())
             {
-                addOn.Debugger.SetVariable("name", "World");
+                Assert.Throws<ArgumentNullException>(() => addOn.Debugger.SetVariable(null, "World"));
+                var set = new Thread(() => addOn.Debugger.SetVariable("name", "World"));
+                set.Start();
+                Assert.True(set.Join(15000));
 
                 Assert.Contains("Write:Hello World", addOn.Run(() => addOn.Debugger.ExecuteText("Write-Output Hello $name")));
                 Assert.Equal("World", addOn.Debugger.Runspace.SessionStateProxy.GetVariable("name"));
