@@ -41,7 +41,7 @@ namespace PowerGui.AddOn.Impl
             // Points the PowerShell host's output at this window, so host writes arrive here.
             DebuggerManager.PSHost.SetOutput(this);
             Model.OutputRequested += Model_OutputRequested;
-            Model.ResizeOutput += input_Output_Window1_ResizeOutput;
+            Model.ResizeOutput += Model_ResizeOutput;
             debugger.Debugger.HostCallBack += EventHostCallback;
             debugger.Debugger.ScriptCompleted += Debugger_ScriptCompleted;
             // Taken from the editor settings that were loaded above.
@@ -90,7 +90,7 @@ namespace PowerGui.AddOn.Impl
         /// Copies the new output width onto the host's buffer width and keeps the height. Widths of
         /// 0 or 1 are ignored, so a collapsed window never shrinks the buffer to nothing.
         /// </summary>
-        void input_Output_Window1_ResizeOutput(object sender, TypedEventArgs<int> e)
+        void Model_ResizeOutput(object sender, TypedEventArgs<int> e)
         {
             if (e.Value > 1)
             {
@@ -311,9 +311,8 @@ namespace PowerGui.AddOn.Impl
         {
             get
             {
-                var dd = typeof (Input_Output_Window);
-                var fieldInfo = dd.GetProperty("Model", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.GetProperty | System.Reflection.BindingFlags.FlattenHierarchy);
-                return (InputOutputViewModel)fieldInfo.GetValue(this, null);
+                var propertyInfo = typeof (Input_Output_Window).GetProperty("Model", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.GetProperty | System.Reflection.BindingFlags.FlattenHierarchy);
+                return (InputOutputViewModel)propertyInfo.GetValue(this, null);
             }
         }
     }

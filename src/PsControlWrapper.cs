@@ -36,7 +36,7 @@ namespace PowerGui.AddOn.Impl
             LineNumbering = EditorSettings.Instance.ViewLineNumbers;
             _fontsAndColors = new EditorFontsAndColors(this);
 
-            GotFocus += _psControl_GotFocus;
+            GotFocus += PsControlWrapper_GotFocus;
 
             // If debug is not a PowerShellDebugger, debugger is null and the handlers below throw
             // when an event fires, not here.
@@ -93,7 +93,7 @@ namespace PowerGui.AddOn.Impl
         /// Focusing an editor makes it the debugger's current editor, so the last focused editor is
         /// the one the debugger acts on.
         /// </summary>
-        private void _psControl_GotFocus(object sender, EventArgs e)
+        private void PsControlWrapper_GotFocus(object sender, EventArgs e)
         {
             _powerGui.Debugger.CurrentEditor = this;
         }
