@@ -6,7 +6,6 @@ using System.Drawing;
 using ActiproSoftware.ComponentModel;
 using ActiproSoftware.Drawing;
 using ActiproSoftware.SyntaxEditor;
-using VisualStudio2005SyntaxEditorRenderer = ActiproSoftware.SyntaxEditor.VisualStudio2005SyntaxEditorRenderer;
 
 namespace PowerGui.AddOn.Impl
 {
@@ -235,9 +234,8 @@ namespace PowerGui.AddOn.Impl
             set
             {
                 SetSyntaxColor(value, PowerGuiColors.DefaultStyle);
-                if (_psControl.RendererResolved is VisualStudio2005SyntaxEditorRenderer)
+                if (_psControl.RendererResolved is VisualStudio2005SyntaxEditorRenderer vs)
                 {
-                    var vs = _psControl.RendererResolved as VisualStudio2005SyntaxEditorRenderer;
                     vs.TextAreaBackgroundFill = new SolidColorBackgroundFill(value.BackgroundColor);
                     vs.LineNumberMarginBackgroundFill = new SolidColorBackgroundFill(value.BackgroundColor);
                     vs.ScrollBarBlockBackgroundFill = new SolidColorBackgroundFill(value.BackgroundColor);

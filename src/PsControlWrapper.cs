@@ -4,7 +4,6 @@ using System.IO;
 using System.Text;
 using System.Windows.Forms;
 using ActiproSoftware.SyntaxEditor;
-using PowerGui.AddOn.Impl;
 using PowerGui.AddOn.Interfaces;
 using Quest.PowerGUI.ScriptEditor;
 using Quest.PowerGUI.ScriptEditor.Shared;
@@ -47,7 +46,7 @@ namespace PowerGui.AddOn.Impl
             // breakpoint list tracks the margin markers.
             ToggleBreakpoint += (s, e) => debugger.Debugger.PSSyntaxEditorControl_ToggleBreakpoint(e.Editor, e.Offset, e.SimpleAlgorithm);
             DocumentIndicatorRemoved += (s, e) => debugger.Debugger.PSSyntaxEditorControl_DocumentIndicatorRemoved(s, e.Indicator);
-            DocumentIndicatorResized += (s, e) => debugger.Debugger.PSSyntaxEditorControl_DocumentIndicatorResized(s, e.Indicator); ;
+            DocumentIndicatorResized += (s, e) => debugger.Debugger.PSSyntaxEditorControl_DocumentIndicatorResized(s, e.Indicator);
             DocumentIndicatorAdded += (s, e) => debugger.Debugger.PSSyntaxEditorControl_DocumentIndicatorAdded(s, e.Indicator);
 
             // Runs last, after Document is assigned, because Initialize loads the language
@@ -126,14 +125,12 @@ namespace PowerGui.AddOn.Impl
 
         public void ShowPrintDialog()
         {
-            var psControl = EditorControl as PSSyntaxEditorControl;
-            psControl.Print();
+            Print();
         }
 
         public void ShowPageSetupForm()
         {
-            var psControl = EditorControl as PSSyntaxEditorControl;
-            psControl.ShowPageSetupForm(psControl);
+            ShowPageSetupForm(this);
         }
 
 
